@@ -1,0 +1,34 @@
+using System;
+using System.ComponentModel;
+using System.Security.Cryptography;
+using System.Security.Principal;
+using Microsoft.Win32.Security;
+using Microsoft.Win32;
+
+namespace Microsoft.Win32.Security
+{
+	public partial class AuditingList : AccessList
+	{
+		/// <summary>
+		/// The clone copies the ACL but not the change handler, so edits made to it are not
+		/// reported.
+		/// </summary>
+		public override unsafe Object Clone()
+		{
+			return new AuditingList(m_pAcl);
+		}
+
+		/// <summary>
+		/// Only the trustee, rights and inheritance are taken from the entry.
+		/// </summary>
+		public void SetAuditSuccess(AccessEntry ace)
+		{		
+			SetAuditSuccess(ace.Trustee, ace.Rights, ace.Inheritance);
+		}
+
+		public void SetAuditFailure(AccessEntry ace)
+		{		
+			SetAuditFailure(ace.Trustee, ace.Rights, ace.Inheritance);
+		}
+	}
+}

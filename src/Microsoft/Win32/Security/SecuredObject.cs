@@ -1,0 +1,265 @@
+using System;
+using System.ComponentModel;
+using System.Security.Cryptography;
+using System.Security.Principal;
+using System.Runtime.InteropServices;
+using Microsoft.Win32.Security;
+using Microsoft.Win32;
+
+namespace Microsoft.Win32.Security
+{
+	public class SecuredObject : ICloneable
+	{
+		
+		internal unsafe MString*			objName;
+		internal IntPtr						objHandle;
+		internal SecuredObjectType			objType;
+
+		internal PermissionsList			perms;
+		internal AuditingList				audit;
+
+		
+		/// <summary>
+		/// Writes through the handle when there is one, otherwise by object name; a nonzero Win32
+		/// result is thrown as a Win32Exception.
+		/// </summary>
+		internal unsafe void SetInfo(uint secInfo, _SID *pOwner, _SID *pGroup, _ACL *pDacl, _ACL *pSacl)
+		{					
+			uint	ret;
+			int objectType = (int) objType;
+
+			if (objHandle == IntPtr.Zero)
+				ret = Module.SetNamedSecurityInfoA(*(int*) objName, 
+													objectType, 
+													secInfo, 
+													(void*) pOwner, 
+													(void*) pGroup, 
+													pDacl, 
+													pSacl);		
+			else									
+				ret = Module.SetSecurityInfo(objHandle.ToPointer(), 
+											  objectType, 
+											  secInfo,
+											  (void*) pOwner, 
+											  (void*) pGroup, 
+											  pDacl, 
+											  pSacl);		
+
+			if (ret != 0)
+				throw new Win32Exception((int) ret);
+		}
+
+		public SecuredObject(IntPtr hObject, SecuredObjectType ObjectType)
+		{
+			objHandle = hObject;
+			objType = ObjectType;						
+		}
+		
+		/// <summary>
+		/// Allocates an 8-byte native holder for the name; if filling it throws, the holder is
+		/// freed before the exception is rethrown.
+		/// </summary>
+		public unsafe SecuredObject(String ObjectName, SecuredObjectType ObjectType)
+		{							
+			int tmpPointer = Module.@new(8);
+			try {
+				if (tmpPointer != 0)
+					objName = Module.ai(tmpPointer, ObjectName);
+				else
+					objName = null;
+			} catch {
+				Module.delete(tmpPointer);
+				throw;
+			}
+			objType = ObjectType;
+		}
+		
+		public unsafe SecuredObject()
+		{			
+			objName = null;
+			objHandle = IntPtr.Zero;
+		}
+
+		/// <include file='doc\ISecuredObject.uex' path='docs/doc[@for="ISecuredObject.Clone"]/*' />
+		/// <devdoc>
+		///    <para>Implements ICloneable.Clone</para>
+		/// </devdoc>
+		public virtual unsafe Object Clone()
+		{
+			if (objHandle == IntPtr.Zero) 
+			{
+				return new SecuredObject(
+					ObjectName, 
+					objType);
+			} 
+			else 
+			{
+				return new SecuredObject(
+					objHandle, 
+					objType);
+			}
+		}
+
+		/// <summary>
+		/// The native name holder stores a GCHandle to the managed string, and this getter returns
+		/// that string.
+		/// </summary>
+		public unsafe String ObjectName 
+		{
+			get 
+			{
+				GCHandle gch;
+
+				if (objName == null) 
+					return String.Empty;
+				IntPtr tmp = new IntPtr(objName->Buffer);
+				gch = (GCHandle)tmp;
+				return (String)gch.Target;
+			}
+
+			// Setting a name clears any handle, so that the name is used for later reads and
+			// writes; the old name holder is released first.
+			set 
+			{
+
+				if (objHandle != IntPtr.Zero)
+					objHandle = IntPtr.Zero;
+				
+				if (objName != null) 
+				{
+					int tmp = (int) objName;
+					if (tmp !=  0) 
+					{
+						Module.aj(tmp);
+						Module.delete(tmp);
+					}
+				}
+				int tmpPointer = Module.@new(8);
+			try {
+				if (tmpPointer != 0)
+					objName = Module.ai(tmpPointer, value);
+				else
+					objName = null;
+			} catch {
+				Module.delete(tmpPointer);
+				throw;
+			}
+			}
+		}
+		
+		public unsafe IntPtr ObjectHandle 
+		{
+			get 
+			{
+				return objHandle;
+			}
+
+			// A handle and a name are never held together; setting a handle releases the name.
+			set 
+			{
+				if (objName != null) 
+				{
+					int tmp = (int) objName;
+					if (tmp !=  0) 
+					{
+						Module.aj(tmp);						
+						Module.delete(tmp);
+					}
+				}
+				
+				objName = null;
+				objHandle = value;
+			}
+		}
+		
+		public SecuredObjectType ObjectType 
+		{
+			get 
+			{
+				return objType;
+			}
+
+			set 
+			{
+				objType = value;
+			}
+		}
+
+		/// <summary>
+		/// Writes only the owning group, passing null for the owner and both ACLs; a null value
+		/// throws before any call is made.
+		/// </summary>
+		public unsafe WindowsUser Group 
+		{
+			set 
+			{
+				SetInfo((uint) SecurityInformation.GroupSecurityInformation, 
+						null,
+						value.m_pSid,
+						null, 
+						null);
+			}
+		}
+	}
+			
+	[Flags] 
+	public enum AccessRights 
+	{
+
+		SpecificRightsAll=			0x0000ffff,
+		StandardRightsAll =			0x001f0000,
+
+		// Standard WinNT generic rights		
+		Synchronize =           	0x00100000,
+		WriteOwner =            	0x00080000,
+		WriteDac =              	0x00040000,
+		ReadControl =           	0x00020000,
+		Delete =					0x00010000,
+				
+		// Specific Object Rights (WinNT)
+		// Registry
+		KeyExecute = (131097), //0x00020019,
+		KeyWrite = (131078), //0x00020006,
+		KeyRead = (131097), // 0x00020019,
+		KeyAllAccess = (983103), //0x000f003f,
+
+		// File object rights
+		FileReadExecuteUnsync = (131241), //0x000200a9,
+		FileWriteUnsync = (278), //0x00000116,		
+		FileReadUnsync = (131209), //0x00020089,		
+		FileModify = (1245631), //0x001301BF,
+		FileReadExecute = (1179817), // 0x001200a9,
+		FileExecute = (1179808), //0x001200a0,
+		FileWrite = (1179926), //0x00120116,
+		FileRead = (1179785), // 0x00120089,
+		FileFullControl = (2032127), //0x001F01FF,
+			
+		// Generic WinWT 
+		GenericAll =			0x10000000,
+		GenericExecute =		0x20000000,
+		GenericWrite =          0x40000000,
+		/// <summary>
+		/// unchecked is needed because 0x80000000 does not fit in a positive int; the value is the
+		/// sign bit.
+		/// </summary>
+		GenericRead =           unchecked((int)0x80000000),
+	}
+
+	public enum SecuredObjectType 
+	{
+		UnknownObjectType =		0,
+		FileObject =			1,
+		Service =				2,
+		Printer =				3,
+		RegistryKey =			4,
+		LMShare =				5,
+		KernelObject =			6,
+		WindowObject =			7,
+		DSObject =				8,
+		DSObjectAll =			9,
+		ProviderDefinedObject =	10,
+		WMIGuidObject =			11,
+		RegistryWOW64_32Key =	12,
+	}
+		
+}
