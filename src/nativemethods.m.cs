@@ -216,6 +216,62 @@ internal partial class Module
 		return str;
 	}
 
+	/// <summary>
+	/// Fills a holder fresh from new, whose memory is not zeroed: slot 0 gets the ANSI copy of
+	/// value and slot 1 a GCHandle to it. Release it with aj.
+	/// </summary>
+	public static unsafe MString* ai(MString* str, string value)
+	{
+		str->ansi = null;
+		str->Buffer = null;
+		AssignString(str, value);
+		str->Buffer = GCHandle.ToIntPtr(GCHandle.Alloc(value)).ToPointer();
+		return str;
+	}
+
+	/// <summary>
+	/// Frees what both slots of the holder hold, but not the holder itself.
+	/// </summary>
+	public static unsafe void aj(MString* str)
+	{
+		FreeString(str);
+		str->ansi = null;
+		if (str->Buffer != null)
+		{
+			GCHandle.FromIntPtr(new IntPtr(str->Buffer)).Free();
+		}
+		str->Buffer = null;
+	}
+
+	/// <summary>
+	/// A LocalAlloc copy of the ACL, which the caller must LocalFree; null for null.
+	/// </summary>
+	public static unsafe _ACL* ay(_ACL* acl)
+	{
+		AclPtr copy;
+		CreateAclPtr(&copy, acl == null ? 0 : acl->AclSize);
+		if (GetAcl(&copy) != null)
+		{
+			Buffer.MemoryCopy(acl, GetAcl(&copy), acl->AclSize, acl->AclSize);
+		}
+		return DetachAcl(&copy);
+	}
+
+	/// <summary>
+	/// A LocalAlloc copy of the SID, which the caller must LocalFree; null when none could be made.
+	/// </summary>
+	public static unsafe _SID* aw(_SID* sid)
+	{
+		SidPtr copy;
+		uint length = sid == null ? 0 : GetLengthSid(sid);
+		CreateSidPtr(&copy, (int)length);
+		if (GetSid(&copy) != null && CopySid(length, GetSidVoid(&copy), sid) == 0)
+		{
+			FreeSidPtr(&copy);
+		}
+		return DetachSid(&copy);
+	}
+
 	public static unsafe StringRoot* CreateStringRoot(StringRoot* root, string value)
 	{
 		GCHandle handle = GCHandle.Alloc(value);

@@ -11,6 +11,8 @@ namespace Microsoft.Win32.Security
 	{
 		internal AccessRights			m_rights;
 		internal WindowsUser			m_trustee;
+		internal AceInheritanceFlags	m_inheritance;
+		internal AceType				m_type;
 	
 		public AccessEntry(WindowsUser trustee, AccessRights rights, AceInheritanceFlags inheritance)
 		{
@@ -71,5 +73,30 @@ namespace Microsoft.Win32.Security
 				return m_trustee;
 			}
 		}
+	}
+
+	/// <summary>
+	/// The flags of an ACE: how it is inherited, and for an audit entry what it audits.
+	/// </summary>
+	[Flags]
+	public enum AceInheritanceFlags
+	{
+		None =					0x00,
+		ObjectInherit =			0x01,
+		ContainerInherit =		0x02,
+		NoPropagateInherit =	0x04,
+		InheritOnly =			0x08,
+		Inherited =				0x10,
+		SuccessfulAccess =		0x40,
+		FailedAccess =			0x80,
+	}
+
+	public enum AceType
+	{
+		AccessAllowed =			0,
+		AccessDenied =			1,
+		SystemAudit =			2,
+		SystemAlarm =			3,
+		Invalid =				-1,
 	}
 }

@@ -1,4 +1,5 @@
 using System;
+using System.ComponentModel;
 using System.Security.Cryptography;
 using System.Security.Principal;
 using System.Collections;
@@ -39,6 +40,72 @@ namespace Microsoft.Win32.Security
 			}
 			m_pAcl = Module.ay(pAcl);
 			CheckInheritance();
+		}
+
+		/// <summary>
+		/// Sets inhFromParent when some entry of the held ACL carries the Inherited flag.
+		/// </summary>
+		internal unsafe void CheckInheritance()
+		{
+			void* pAce;
+
+			inhFromParent = false;
+			for (uint index = 0; (index < Count) && !inhFromParent; index++)
+			{
+				if (Module.GetAce(m_pAcl, index, &pAce) != 0)
+					inhFromParent = (((_ACE_HEADER*) pAce)->AceFlags & (byte) AceInheritanceFlags.Inherited) != 0;
+			}
+		}
+
+		/// <summary>
+		/// Applies one explicit entry for the trustee to the held ACL through SetEntriesInAclA,
+		/// holds the result and reports the change.
+		/// </summary>
+		internal unsafe void SetEntry(WindowsUser trustee, AccessRights rights, AceInheritanceFlags inheritance, _ACCESS_MODE mode)
+		{
+			_EXPLICIT_ACCESS_A access;
+			AclPtr newAcl;
+			uint ret;
+
+			access.grfAccessPermissions = (uint) rights;
+			access.grfAccessMode = mode;
+			access.grfInheritance = (uint) inheritance;
+			Module.BuildTrusteeWithSidA(&access.Trustee, trustee.m_pSid);
+			Module.CreateAclPtr(&newAcl, 0);
+			ret = Module.SetEntriesInAclA(1, &access, m_pAcl, Module.GetAclAddress(&newAcl));
+			if (ret != 0)
+				throw new Win32Exception((int) ret);
+			try
+			{
+				Assign(Module.GetAcl(&newAcl));
+			}
+			finally
+			{
+				Module.FreeAclPtr(&newAcl);
+			}
+			Commit();
+		}
+
+		public virtual unsafe int Count
+		{
+			get
+			{
+				return (m_pAcl == null) ? 0 : m_pAcl->AceCount;
+			}
+		}
+
+		public virtual unsafe AccessEntry this[int index]
+		{
+			get
+			{
+				void* pAce;
+
+				if ((index < 0) || (index >= this.Count))
+					throw new ArgumentOutOfRangeException("index");
+				if (Module.GetAce(m_pAcl, (uint) index, &pAce) == 0)
+					throw new Win32Exception((int) Module.GetLastError());
+				return new AccessEntry((_ACCESS_ALLOWED_ACE*) pAce);
+			}
 		}
 
 		/// <summary>

@@ -9,6 +9,10 @@ namespace Microsoft.Win32.Security
 {
 	public partial class AuditingList : AccessList
 	{
+		internal unsafe AuditingList(_ACL* pAcl) : base(pAcl, false)
+		{
+		}
+
 		/// <summary>
 		/// The clone copies the ACL but not the change handler, so edits made to it are not
 		/// reported.
@@ -29,6 +33,16 @@ namespace Microsoft.Win32.Security
 		public void SetAuditFailure(AccessEntry ace)
 		{		
 			SetAuditFailure(ace.Trustee, ace.Rights, ace.Inheritance);
+		}
+
+		public void SetAuditSuccess(WindowsUser trustee, AccessRights rights, AceInheritanceFlags inheritance)
+		{
+			SetEntry(trustee, rights, inheritance, _ACCESS_MODE.SET_AUDIT_SUCCESS);
+		}
+
+		public void SetAuditFailure(WindowsUser trustee, AccessRights rights, AceInheritanceFlags inheritance)
+		{
+			SetEntry(trustee, rights, inheritance, _ACCESS_MODE.SET_AUDIT_FAILURE);
 		}
 	}
 }

@@ -9,6 +9,10 @@ namespace Microsoft.Win32.Security
 {
 	public partial class PermissionsList : AccessList
 	{
+		internal unsafe PermissionsList(_ACL* pAcl) : base(pAcl, true)
+		{
+		}
+
 		/// <summary>
 		/// The clone copies the ACL but does not carry over the change handler, so its edits are
 		/// not reported anywhere.
@@ -35,6 +39,21 @@ namespace Microsoft.Win32.Security
 		public void DenyAccess(AccessEntry ace)
 		{		
 			DenyAccess(ace.Trustee, ace.Rights, ace.Inheritance);
+		}
+
+		public void GrantAccess(WindowsUser trustee, AccessRights rights, AceInheritanceFlags inheritance)
+		{
+			SetEntry(trustee, rights, inheritance, _ACCESS_MODE.GRANT_ACCESS);
+		}
+
+		public void SetAccess(WindowsUser trustee, AccessRights rights, AceInheritanceFlags inheritance)
+		{
+			SetEntry(trustee, rights, inheritance, _ACCESS_MODE.SET_ACCESS);
+		}
+
+		public void DenyAccess(WindowsUser trustee, AccessRights rights, AceInheritanceFlags inheritance)
+		{
+			SetEntry(trustee, rights, inheritance, _ACCESS_MODE.DENY_ACCESS);
 		}
 	}
 }

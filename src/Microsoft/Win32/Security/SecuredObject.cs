@@ -29,7 +29,7 @@ namespace Microsoft.Win32.Security
 			int objectType = (int) objType;
 
 			if (objHandle == IntPtr.Zero)
-				ret = Module.SetNamedSecurityInfoA(*(int*) objName, 
+				ret = Module.SetNamedSecurityInfoA(Module.GetAnsiString(objName), 
 													objectType, 
 													secInfo, 
 													(void*) pOwner, 
@@ -56,14 +56,14 @@ namespace Microsoft.Win32.Security
 		}
 		
 		/// <summary>
-		/// Allocates an 8-byte native holder for the name; if filling it throws, the holder is
+		/// Allocates a native MString holder for the name; if filling it throws, the holder is
 		/// freed before the exception is rethrown.
 		/// </summary>
 		public unsafe SecuredObject(String ObjectName, SecuredObjectType ObjectType)
 		{							
-			int tmpPointer = Module.@new(8);
+			MString* tmpPointer = (MString*) Module.@new((uint) sizeof(MString));
 			try {
-				if (tmpPointer != 0)
+				if (tmpPointer != null)
 					objName = Module.ai(tmpPointer, ObjectName);
 				else
 					objName = null;
@@ -127,16 +127,16 @@ namespace Microsoft.Win32.Security
 				
 				if (objName != null) 
 				{
-					int tmp = (int) objName;
-					if (tmp !=  0) 
+					MString* tmp = objName;
+					if (tmp != null) 
 					{
 						Module.aj(tmp);
 						Module.delete(tmp);
 					}
 				}
-				int tmpPointer = Module.@new(8);
+				MString* tmpPointer = (MString*) Module.@new((uint) sizeof(MString));
 			try {
-				if (tmpPointer != 0)
+				if (tmpPointer != null)
 					objName = Module.ai(tmpPointer, value);
 				else
 					objName = null;
@@ -159,8 +159,8 @@ namespace Microsoft.Win32.Security
 			{
 				if (objName != null) 
 				{
-					int tmp = (int) objName;
-					if (tmp !=  0) 
+					MString* tmp = objName;
+					if (tmp != null) 
 					{
 						Module.aj(tmp);						
 						Module.delete(tmp);
@@ -182,6 +182,99 @@ namespace Microsoft.Win32.Security
 			set 
 			{
 				objType = value;
+			}
+		}
+
+		/// <summary>
+		/// Reads the object's DACL or SACL, as secInfo asks, through the handle when there is one,
+		/// otherwise by name; pSD takes the descriptor that holds it. A nonzero Win32 result is
+		/// thrown as a Win32Exception.
+		/// </summary>
+		internal unsafe _ACL* GetInfo(uint secInfo, SecurityDescriptorPtr* pSD)
+		{
+			uint	ret;
+			_ACL*	pDacl = null;
+			_ACL*	pSacl = null;
+			int objectType = (int) objType;
+
+			Module.CreateSecurityDescriptorPtr(pSD, 0);
+			if (objHandle == IntPtr.Zero)
+				ret = Module.GetNamedSecurityInfoA(Module.GetAnsiString(objName), 
+													objectType, 
+													secInfo, 
+													null, 
+													null, 
+													&pDacl, 
+													&pSacl, 
+													(void**) Module.GetSecurityDescriptorAddress(pSD));
+			else
+				ret = Module.GetSecurityInfo(objHandle.ToPointer(), 
+											  objectType, 
+											  secInfo, 
+											  null, 
+											  null, 
+											  &pDacl, 
+											  &pSacl, 
+											  (void**) Module.GetSecurityDescriptorAddress(pSD));
+
+			if (ret != 0)
+				throw new Win32Exception((int) ret);
+			return ((secInfo & (uint) SecurityInformation.DaclSecurityInformation) != 0) ? pDacl : pSacl;
+		}
+
+		/// <summary>
+		/// Writes a changed list back to the object: a DACL as DaclSecurityInformation, a SACL as
+		/// SaclSecurityInformation.
+		/// </summary>
+		internal unsafe void OnAclChange(AccessList acl)
+		{
+			if (acl.isDacl)
+				SetInfo((uint) SecurityInformation.DaclSecurityInformation, null, null, acl.m_pAcl, null);
+			else
+				SetInfo((uint) SecurityInformation.SaclSecurityInformation, null, null, null, acl.m_pAcl);
+		}
+
+		/// <summary>
+		/// Each read takes the object's DACL afresh; the list's changes are written back to the object.
+		/// </summary>
+		public unsafe PermissionsList Permissions 
+		{
+			get 
+			{
+				SecurityDescriptorPtr sd;
+
+				try 
+				{
+					perms = new PermissionsList(GetInfo((uint) SecurityInformation.DaclSecurityInformation, &sd));
+				} 
+				finally 
+				{
+					Module.FreeSecurityDescriptorPtr(&sd);
+				}
+				perms.OnAclChange = new AclChangeHandler(OnAclChange);
+				return perms;
+			}
+		}
+
+		/// <summary>
+		/// Each read takes the object's SACL afresh; the list's changes are written back to the object.
+		/// </summary>
+		public unsafe AuditingList Auditing 
+		{
+			get 
+			{
+				SecurityDescriptorPtr sd;
+
+				try 
+				{
+					audit = new AuditingList(GetInfo((uint) SecurityInformation.SaclSecurityInformation, &sd));
+				} 
+				finally 
+				{
+					Module.FreeSecurityDescriptorPtr(&sd);
+				}
+				audit.OnAclChange = new AclChangeHandler(OnAclChange);
+				return audit;
 			}
 		}
 
@@ -243,6 +336,15 @@ namespace Microsoft.Win32.Security
 		/// sign bit.
 		/// </summary>
 		GenericRead =           unchecked((int)0x80000000),
+	}
+
+	[Flags]
+	public enum SecurityInformation 
+	{
+		OwnerSecurityInformation =	0x00000001,
+		GroupSecurityInformation =	0x00000002,
+		DaclSecurityInformation =	0x00000004,
+		SaclSecurityInformation =	0x00000008,
 	}
 
 	public enum SecuredObjectType 

@@ -83,6 +83,169 @@ namespace Microsoft.Win32.Security
 		}
 		
 		
+		/// <summary>
+		/// Takes the user that the token belongs to.
+		/// </summary>
+		internal unsafe void Load(void* token)
+		{
+			uint size = 0;
+			TokenUserPtr tokenUser;
+
+			Module.GetTokenInformation(token, 1, null, 0, &size);
+			Module.CreateTokenUserPtr(&tokenUser, (int) size);
+			try
+			{
+				if (Module.GetTokenInformation(token, 1, Module.GetTokenUserVoid(&tokenUser), size, &size) == 0)
+					throw new Win32Exception((int) Module.GetLastError());
+				Copy((_SID*) Module.GetTokenUser(&tokenUser)->User.Sid);
+			}
+			finally
+			{
+				Module.FreeTokenUserPtr(&tokenUser);
+			}
+		}
+
+		/// <summary>
+		/// Looks the account up on the system (null for this one), keeping its SID, domain and
+		/// SID_NAME_USE.
+		/// </summary>
+		internal unsafe void Load(String account, String system)
+		{
+			uint sidSize = 0, domainSize = 0;
+			int use;
+			MString name, server;
+			SidPtr sid;
+			StringPtr domain;
+
+			Module.ai(&name, account);
+			Module.ai(&server, system);
+			Module.CreateSidPtr(&sid, 0);
+			Module.CreateStringPtr(&domain, 0);
+			try
+			{
+				Module.LookupAccountNameA(Module.GetAnsiString(&server), Module.GetAnsiString(&name), null, &sidSize, null, &domainSize, &use);
+				Module.CreateSidPtr(&sid, (int) sidSize);
+				Module.CreateStringPtr(&domain, (int) domainSize);
+				if (Module.LookupAccountNameA(Module.GetAnsiString(&server), Module.GetAnsiString(&name), Module.GetSidVoid(&sid), &sidSize, Module.GetStringPtrValue(&domain), &domainSize, &use) == 0)
+					throw new Win32Exception((int) Module.GetLastError());
+				m_pSid = Module.DetachSid(&sid);
+				m_strDomain = new String(Module.GetStringPtrValue(&domain));
+				m_snu = use;
+				m_strSystem = system;
+			}
+			finally
+			{
+				Module.FreeSidPtr(&sid);
+				Module.FreeStringPtr(&domain);
+				Module.aj(&name);
+				Module.aj(&server);
+			}
+		}
+
+		internal unsafe void Load(String sidString)
+		{
+			MString text;
+			SidPtr sid;
+
+			Module.ai(&text, sidString);
+			Module.CreateSidPtr(&sid, 0);
+			try
+			{
+				if (Module.ConvertStringSidToSidA(Module.GetAnsiString(&text), (void**) Module.GetSidAddress(&sid)) == 0)
+					throw new Win32Exception((int) Module.GetLastError());
+				m_pSid = Module.DetachSid(&sid);
+			}
+			finally
+			{
+				Module.FreeSidPtr(&sid);
+				Module.aj(&text);
+			}
+		}
+
+		internal unsafe void Load(_SID_IDENTIFIER_AUTHORITY* sidIdentifierAuthority, int[] subAuthorities)
+		{
+			byte count = (byte) subAuthorities.Length;
+			SidPtr sid;
+
+			Module.CreateSidPtr(&sid, (int) Module.GetSidLengthRequired(count));
+			try
+			{
+				if (Module.InitializeSid(Module.GetSidVoid(&sid), sidIdentifierAuthority, count) == 0)
+					throw new Win32Exception((int) Module.GetLastError());
+				for (uint index = 0; index < count; index++)
+					*Module.GetSidSubAuthority(Module.GetSidVoid(&sid), index) = (uint) subAuthorities[index];
+				m_pSid = Module.DetachSid(&sid);
+			}
+			finally
+			{
+				Module.FreeSidPtr(&sid);
+			}
+		}
+
+		/// <summary>
+		/// Looks the SID up on m_strSystem for its account name, domain and SID_NAME_USE.
+		/// </summary>
+		internal unsafe void GetSidInfo()
+		{
+			uint nameSize = 0, domainSize = 0;
+			int use;
+			MString server;
+			StringPtr name, domain;
+
+			Module.ai(&server, m_strSystem);
+			Module.CreateStringPtr(&name, 0);
+			Module.CreateStringPtr(&domain, 0);
+			try
+			{
+				Module.LookupAccountSidA(Module.GetAnsiString(&server), m_pSid, null, &nameSize, null, &domainSize, &use);
+				Module.CreateStringPtr(&name, (int) nameSize);
+				Module.CreateStringPtr(&domain, (int) domainSize);
+				if (Module.LookupAccountSidA(Module.GetAnsiString(&server), m_pSid, Module.GetStringPtrValue(&name), &nameSize, Module.GetStringPtrValue(&domain), &domainSize, &use) == 0)
+					throw new Win32Exception((int) Module.GetLastError());
+				m_strAccountName = new String(Module.GetStringPtrValue(&name));
+				m_strDomain = new String(Module.GetStringPtrValue(&domain));
+				m_snu = use;
+			}
+			finally
+			{
+				Module.FreeStringPtr(&name);
+				Module.FreeStringPtr(&domain);
+				Module.aj(&server);
+			}
+		}
+
+		/// <summary>
+		/// Logs the account on with the password and wraps the token it gets.
+		/// </summary>
+		public unsafe WindowsIdentity GetWindowsIdentity(String password)
+		{
+			void* token = null;
+			MString name, domain, secret;
+
+			Module.ai(&name, AccountName);
+			Module.ai(&domain, Domain);
+			Module.ai(&secret, password);
+			try
+			{
+				if (Module.LogonUserA(Module.GetAnsiString(&name), Module.GetAnsiString(&domain), Module.GetAnsiString(&secret), 2, 0, &token) == 0)
+					throw new Win32Exception((int) Module.GetLastError());
+				try
+				{
+					return new WindowsIdentity(new IntPtr(token));
+				}
+				finally
+				{
+					Module.CloseHandle(token);
+				}
+			}
+			finally
+			{
+				Module.aj(&name);
+				Module.aj(&domain);
+				Module.aj(&secret);
+			}
+		}
+
 		internal unsafe bool Copy(_SID *pSid)
 		{		
 			// Returns false when no copy could be made; m_pSid is then null, and the name
@@ -188,6 +351,26 @@ namespace Microsoft.Win32.Security
 		/// Only an exact WindowsUser type compares equal; subclasses do not. The SIDs are compared
 		/// by value, not by reference.
 		/// </summary>
+		public unsafe String SidString 
+		{
+			get 
+			{
+				StringPtr text;
+
+				Module.CreateStringPtr(&text, 0);
+				try
+				{
+					if (Module.ConvertSidToStringSidA(m_pSid, Module.GetStringPtrAddress(&text)) == 0)
+						throw new Win32Exception((int) Module.GetLastError());
+					return new String(Module.GetStringPtrValue(&text));
+				}
+				finally
+				{
+					Module.FreeStringPtr(&text);
+				}
+			}
+		}
+
 		public override unsafe bool Equals(Object value)
 		{
 			if (value == null || value.GetType() != typeof(WindowsUser))
@@ -264,6 +447,47 @@ namespace Microsoft.Win32.Security
 			public static WindowsUser Replicator;
 			public static WindowsUser RasServers;
 			public static WindowsUser PreW2KAccess;
+
+			static unsafe WellKnownIdentities()
+			{
+				_SID_IDENTIFIER_AUTHORITY authority = new _SID_IDENTIFIER_AUTHORITY();
+
+				Null = new WindowsUser(&authority, 0);
+				authority.Value5 = 1;
+				World = new WindowsUser(&authority, 0);
+				authority.Value5 = 2;
+				Local = new WindowsUser(&authority, 0);
+				authority.Value5 = 3;
+				CreatorOwner = new WindowsUser(&authority, 0);
+				CreatorGroup = new WindowsUser(&authority, 1);
+				CreatorOwnerServer = new WindowsUser(&authority, 2);
+				CreatorGroupServer = new WindowsUser(&authority, 3);
+				authority.Value5 = 5;
+				Dialup = new WindowsUser(&authority, 1);
+				Network = new WindowsUser(&authority, 2);
+				Batch = new WindowsUser(&authority, 3);
+				Interactive = new WindowsUser(&authority, 4);
+				Service = new WindowsUser(&authority, 6);
+				AnonymousLogon = new WindowsUser(&authority, 7);
+				Proxy = new WindowsUser(&authority, 8);
+				ServerLogon = new WindowsUser(&authority, 9);
+				Self = new WindowsUser(&authority, 10);
+				AuthenticatedUser = new WindowsUser(&authority, 11);
+				RestrictedCode = new WindowsUser(&authority, 12);
+				TerminalServer = new WindowsUser(&authority, 13);
+				System = new WindowsUser(&authority, 18);
+				Admins = new WindowsUser(&authority, 32, 544);
+				Users = new WindowsUser(&authority, 32, 545);
+				Guests = new WindowsUser(&authority, 32, 546);
+				PowerUsers = new WindowsUser(&authority, 32, 547);
+				AccountOps = new WindowsUser(&authority, 32, 548);
+				SystemOps = new WindowsUser(&authority, 32, 549);
+				PrintOps = new WindowsUser(&authority, 32, 550);
+				BackupOps = new WindowsUser(&authority, 32, 551);
+				Replicator = new WindowsUser(&authority, 32, 552);
+				RasServers = new WindowsUser(&authority, 32, 553);
+				PreW2KAccess = new WindowsUser(&authority, 32, 554);
+			}
 		}		
 	}	
 }

@@ -39,6 +39,26 @@ namespace Microsoft.Win32.Security
 	{
 		public IntPtr handle;
 	}
+
+	/// <summary>
+	/// A native holder for a name, made by Module.ai and released by Module.aj: slot 0 is the
+	/// HGlobal ANSI copy, slot 1 (Buffer) the GCHandle of the managed string.
+	/// </summary>
+	unsafe struct MString
+	{
+		public sbyte* ansi;
+		public void* Buffer;
+	}
+
+	/// <summary>
+	/// A token handle and its LocalAlloc'd privileges, as ReleaseAccessToken and AdjustPrivileges
+	/// read them.
+	/// </summary>
+	unsafe struct CAccessToken
+	{
+		public void* token;
+		public Microsoft.Win32._TOKEN_PRIVILEGES* privileges;
+	}
 }
 
 namespace Microsoft.Win32
@@ -93,6 +113,24 @@ namespace Microsoft.Win32
 		public UInt16 AclSize;
 		public UInt16 AceCount;
 		public UInt16 Sbz2;
+	}
+
+	struct _ACE_HEADER
+	{
+		public byte AceType;
+		public byte AceFlags;
+		public UInt16 AceSize;
+	}
+
+	/// <summary>
+	/// The layout that every ACE type the library reads shares; the SID starts at SidStart and
+	/// runs to AceSize.
+	/// </summary>
+	struct _ACCESS_ALLOWED_ACE
+	{
+		public _ACE_HEADER Header;
+		public UInt32 Mask;
+		public UInt32 SidStart;
 	}
 
 	struct _EXPLICIT_ACCESS_A
