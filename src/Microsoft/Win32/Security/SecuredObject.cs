@@ -186,18 +186,20 @@ namespace Microsoft.Win32.Security
 		}
 
 		/// <summary>
-		/// Reads the object's DACL or SACL, as secInfo asks, through the handle when there is one,
-		/// otherwise by name; pSD takes the descriptor that holds it. A nonzero Win32 result is
-		/// thrown as a Win32Exception.
+		/// Reads the object's DACL or SACL afresh, as secInfo asks, through the handle when there is
+		/// one, otherwise by name, into a list whose changes are written back by OnAclChange. A
+		/// nonzero Win32 result is thrown as a Win32Exception.
 		/// </summary>
-		internal unsafe _ACL* GetInfo(uint secInfo, SecurityDescriptorPtr* pSD)
+		internal unsafe AccessList GetList(uint secInfo)
 		{
 			uint	ret;
 			_ACL*	pDacl = null;
 			_ACL*	pSacl = null;
 			int objectType = (int) objType;
+			SecurityDescriptorPtr sd;
+			AccessList list;
 
-			Module.CreateSecurityDescriptorPtr(pSD, 0);
+			Module.CreateSecurityDescriptorPtr(&sd, 0);
 			if (objHandle == IntPtr.Zero)
 				ret = Module.GetNamedSecurityInfoA(Module.GetAnsiString(objName), 
 													objectType, 
@@ -206,7 +208,7 @@ namespace Microsoft.Win32.Security
 													null, 
 													&pDacl, 
 													&pSacl, 
-													(void**) Module.GetSecurityDescriptorAddress(pSD));
+													(void**) Module.GetSecurityDescriptorAddress(&sd));
 			else
 				ret = Module.GetSecurityInfo(objHandle.ToPointer(), 
 											  objectType, 
@@ -215,11 +217,23 @@ namespace Microsoft.Win32.Security
 											  null, 
 											  &pDacl, 
 											  &pSacl, 
-											  (void**) Module.GetSecurityDescriptorAddress(pSD));
+											  (void**) Module.GetSecurityDescriptorAddress(&sd));
 
-			if (ret != 0)
-				throw new Win32Exception((int) ret);
-			return ((secInfo & (uint) SecurityInformation.DaclSecurityInformation) != 0) ? pDacl : pSacl;
+			try 
+			{
+				if (ret != 0)
+					throw new Win32Exception((int) ret);
+				if ((secInfo & (uint) SecurityInformation.DaclSecurityInformation) != 0)
+					list = new PermissionsList(pDacl);
+				else
+					list = new AuditingList(pSacl);
+			} 
+			finally 
+			{
+				Module.FreeSecurityDescriptorPtr(&sd);
+			}
+			list.OnAclChange = new AclChangeHandler(OnAclChange);
+			return list;
 		}
 
 		/// <summary>
@@ -234,46 +248,20 @@ namespace Microsoft.Win32.Security
 				SetInfo((uint) SecurityInformation.SaclSecurityInformation, null, null, null, acl.m_pAcl);
 		}
 
-		/// <summary>
-		/// Each read takes the object's DACL afresh; the list's changes are written back to the object.
-		/// </summary>
-		public unsafe PermissionsList Permissions 
+		public PermissionsList Permissions 
 		{
 			get 
 			{
-				SecurityDescriptorPtr sd;
-
-				try 
-				{
-					perms = new PermissionsList(GetInfo((uint) SecurityInformation.DaclSecurityInformation, &sd));
-				} 
-				finally 
-				{
-					Module.FreeSecurityDescriptorPtr(&sd);
-				}
-				perms.OnAclChange = new AclChangeHandler(OnAclChange);
+				perms = (PermissionsList) GetList((uint) SecurityInformation.DaclSecurityInformation);
 				return perms;
 			}
 		}
 
-		/// <summary>
-		/// Each read takes the object's SACL afresh; the list's changes are written back to the object.
-		/// </summary>
-		public unsafe AuditingList Auditing 
+		public AuditingList Auditing 
 		{
 			get 
 			{
-				SecurityDescriptorPtr sd;
-
-				try 
-				{
-					audit = new AuditingList(GetInfo((uint) SecurityInformation.SaclSecurityInformation, &sd));
-				} 
-				finally 
-				{
-					Module.FreeSecurityDescriptorPtr(&sd);
-				}
-				audit.OnAclChange = new AclChangeHandler(OnAclChange);
+				audit = (AuditingList) GetList((uint) SecurityInformation.SaclSecurityInformation);
 				return audit;
 			}
 		}
