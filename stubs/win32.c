@@ -167,7 +167,6 @@ BOOL EqualSid(void *sid1, void *sid2)
 {
 	if (!valid_sid(sid1) || !valid_sid(sid2))
 		return fail(ERROR_INVALID_SID);
-	last_error = 0;
 	return GetLengthSid(sid1) == GetLengthSid(sid2) && !memcmp(sid1, sid2, GetLengthSid(sid1));
 }
 

@@ -217,7 +217,7 @@ namespace Microsoft.Win32.Security
 		/// <summary>
 		/// Logs the account on with the password and wraps the token it gets.
 		/// </summary>
-		public unsafe WindowsIdentity GetWindowsIdentity(String password)
+		internal unsafe WindowsIdentity GetWindowsIdentity(String password)
 		{
 			void* token = null;
 			MString name, domain, secret;
