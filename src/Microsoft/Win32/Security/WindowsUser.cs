@@ -347,10 +347,6 @@ namespace Microsoft.Win32.Security
 			}
 		}
 
-		/// <summary>
-		/// Only an exact WindowsUser type compares equal; subclasses do not. The SIDs are compared
-		/// by value, not by reference.
-		/// </summary>
 		public unsafe String SidString 
 		{
 			get 
@@ -371,6 +367,10 @@ namespace Microsoft.Win32.Security
 			}
 		}
 
+		/// <summary>
+		/// Only an exact WindowsUser type compares equal; subclasses do not. The SIDs are compared
+		/// by value, not by reference.
+		/// </summary>
 		public override unsafe bool Equals(Object value)
 		{
 			if (value == null || value.GetType() != typeof(WindowsUser))
