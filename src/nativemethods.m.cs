@@ -12,6 +12,11 @@ internal partial class Module
 	/// </summary>
 	private const uint LMEM_ZEROINIT = 0x40;
 
+	/// <summary>
+	/// LocalReAlloc gets this flag so that a fixed block that can't grow in place may move.
+	/// </summary>
+	private const uint LMEM_MOVEABLE = 0x2;
+
 	[DllImport("kernel32.dll"), SuppressUnmanagedCodeSecurity]
 	public static extern unsafe void* LocalAlloc(uint flags, uint bytes);
 
@@ -328,10 +333,12 @@ internal partial class Module
 
 	public static unsafe _SID* ReAllocSid(SidPtr* ptr, int size)
 	{
-		// If LocalReAlloc fails it returns null, and that null overwrites the old pointer. The old
-		// block is then no longer owned by the holder.
-		_SID* sid = (_SID*)LocalReAlloc(ptr->pointer, (uint)size, LMEM_ZEROINIT);
-		ptr->pointer = sid;
+		// If LocalReAlloc fails it returns null, and the holder keeps the old block.
+		_SID* sid = (_SID*)LocalReAlloc(ptr->pointer, (uint)size, LMEM_MOVEABLE | LMEM_ZEROINIT);
+		if (sid != null)
+		{
+			ptr->pointer = sid;
+		}
 		return sid;
 	}
 
@@ -382,8 +389,11 @@ internal partial class Module
 
 	public static unsafe sbyte* ReAllocString(StringPtr* ptr, int size)
 	{
-		sbyte* text = (sbyte*)LocalReAlloc(ptr->pointer, (uint)size, LMEM_ZEROINIT);
-		ptr->pointer = text;
+		sbyte* text = (sbyte*)LocalReAlloc(ptr->pointer, (uint)size, LMEM_MOVEABLE | LMEM_ZEROINIT);
+		if (text != null)
+		{
+			ptr->pointer = text;
+		}
 		return text;
 	}
 

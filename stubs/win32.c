@@ -37,6 +37,7 @@ typedef uint8_t BYTE;
 #define ERROR_NONE_MAPPED 1332
 #define ERROR_INVALID_SID 1337
 #define ERROR_INVALID_PRIMARY_GROUP 1308
+#define LMEM_MOVEABLE 0x2
 #define LMEM_ZEROINIT 0x40
 #define MAX_SUB 15
 
@@ -88,6 +89,9 @@ void *LocalReAlloc(void *mem, DWORD bytes, unsigned flags)
 	if (!mem)
 		return fail(ERROR_INVALID_HANDLE), NULL;
 	size_t old = LocalSize(mem);
+	/* A fixed block grows only where it stands, and this stand-in moves it only with LMEM_MOVEABLE. */
+	if (bytes > old && !(flags & LMEM_MOVEABLE))
+		return fail(ERROR_NOT_ENOUGH_MEMORY), NULL;
 	char *block = realloc((char *) mem - HEADER, HEADER + bytes);
 	if (!block)
 		return fail(ERROR_NOT_ENOUGH_MEMORY), NULL;
