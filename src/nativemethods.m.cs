@@ -44,7 +44,7 @@ internal partial class Module
 	[DllImport("kernel32.dll"), SuppressUnmanagedCodeSecurity]
 	public static extern unsafe uint LocalSize(void* mem);
 
-	[DllImport("advapi32.dll"), SuppressUnmanagedCodeSecurity]
+	[DllImport("advapi32.dll", SetLastError = true), SuppressUnmanagedCodeSecurity]
 	public static extern unsafe int AdjustTokenPrivileges(void* token, int disableAll, _TOKEN_PRIVILEGES* newState, uint bufferLength, _TOKEN_PRIVILEGES* previousState, uint* returnLength);
 
 	[DllImport("kernel32.dll"), SuppressUnmanagedCodeSecurity]
@@ -207,8 +207,9 @@ internal partial class Module
 		AdjustTokenPrivileges(slots[0], 0, privileges, LocalSize(privileges), null, null);
 		// AdjustTokenPrivileges can succeed while assigning only some privileges, and in that case
 		// it sets ERROR_NOT_ALL_ASSIGNED. For that reason, the last error decides the result
-		// rather than the return value. It must be read right after the call.
-		return GetLastError() == 0u ? 1 : 0;
+		// rather than the return value. The marshaler saves it right after the call, before the
+		// runtime's own calls can change it.
+		return Marshal.GetLastWin32Error() == 0 ? 1 : 0;
 	}
 
 	public static unsafe void* DeleteMString(MString* str, uint flags)
