@@ -80,6 +80,18 @@ namespace Microsoft.Win32.Security
 			objHandle = IntPtr.Zero;
 		}
 
+		/// <summary>
+		/// Releases the native name holder, as the ObjectName and ObjectHandle setters do.
+		/// </summary>
+		unsafe ~SecuredObject()
+		{
+			if (objName != null)
+			{
+				Module.aj(objName);
+				Module.delete(objName);
+			}
+		}
+
 		/// <include file='doc\ISecuredObject.uex' path='docs/doc[@for="ISecuredObject.Clone"]/*' />
 		/// <devdoc>
 		///    <para>Implements ICloneable.Clone</para>
