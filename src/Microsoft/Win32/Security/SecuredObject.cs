@@ -87,8 +87,7 @@ namespace Microsoft.Win32.Security
 		{
 			if (objName != null)
 			{
-				Module.aj(objName);
-				Module.delete(objName);
+				Module.DeleteMString(objName, 1u);
 			}
 		}
 
