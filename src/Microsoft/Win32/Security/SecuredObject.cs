@@ -310,21 +310,21 @@ namespace Microsoft.Win32.Security
 				
 		// Specific Object Rights (WinNT)
 		// Registry
-		KeyExecute = (131097), //0x00020019,
-		KeyWrite = (131078), //0x00020006,
-		KeyRead = (131097), // 0x00020019,
-		KeyAllAccess = (983103), //0x000f003f,
+		KeyExecute = 0x00020019,
+		KeyWrite = 0x00020006,
+		KeyRead = 0x00020019,
+		KeyAllAccess = 0x000f003f,
 
 		// File object rights
-		FileReadExecuteUnsync = (131241), //0x000200a9,
-		FileWriteUnsync = (278), //0x00000116,		
-		FileReadUnsync = (131209), //0x00020089,		
-		FileModify = (1245631), //0x001301BF,
-		FileReadExecute = (1179817), // 0x001200a9,
-		FileExecute = (1179808), //0x001200a0,
-		FileWrite = (1179926), //0x00120116,
-		FileRead = (1179785), // 0x00120089,
-		FileFullControl = (2032127), //0x001F01FF,
+		FileReadExecuteUnsync = 0x000200a9,
+		FileWriteUnsync = 0x00000116,
+		FileReadUnsync = 0x00020089,
+		FileModify = 0x001301BF,
+		FileReadExecute = 0x001200a9,
+		FileExecute = 0x001200a0,
+		FileWrite = 0x00120116,
+		FileRead = 0x00120089,
+		FileFullControl = 0x001F01FF,
 			
 		// Generic WinWT 
 		GenericAll =			0x10000000,
