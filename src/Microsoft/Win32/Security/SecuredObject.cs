@@ -32,16 +32,16 @@ namespace Microsoft.Win32.Security
 				ret = Module.SetNamedSecurityInfoA(Module.GetAnsiString(objName), 
 													objectType, 
 													secInfo, 
-													(void*) pOwner, 
-													(void*) pGroup, 
+													pOwner, 
+													pGroup, 
 													pDacl, 
 													pSacl);		
 			else									
 				ret = Module.SetSecurityInfo(objHandle.ToPointer(), 
 											  objectType, 
 											  secInfo,
-											  (void*) pOwner, 
-											  (void*) pGroup, 
+											  pOwner, 
+											  pGroup, 
 											  pDacl, 
 											  pSacl);		
 
@@ -123,8 +123,7 @@ namespace Microsoft.Win32.Security
 
 				if (objName == null) 
 					return String.Empty;
-				IntPtr tmp = new IntPtr(objName->Buffer);
-				gch = (GCHandle)tmp;
+				gch = GCHandle.FromIntPtr(new IntPtr(objName->Buffer));
 				return (String)gch.Target;
 			}
 
@@ -138,23 +137,19 @@ namespace Microsoft.Win32.Security
 				
 				if (objName != null) 
 				{
-					MString* tmp = objName;
-					if (tmp != null) 
-					{
-						Module.aj(tmp);
-						Module.delete(tmp);
-					}
+					Module.aj(objName);
+					Module.delete(objName);
 				}
 				MString* tmpPointer = (MString*) Module.@new((uint) sizeof(MString));
-			try {
-				if (tmpPointer != null)
-					objName = Module.ai(tmpPointer, value);
-				else
-					objName = null;
-			} catch {
-				Module.delete(tmpPointer);
-				throw;
-			}
+				try {
+					if (tmpPointer != null)
+						objName = Module.ai(tmpPointer, value);
+					else
+						objName = null;
+				} catch {
+					Module.delete(tmpPointer);
+					throw;
+				}
 			}
 		}
 		
@@ -170,12 +165,8 @@ namespace Microsoft.Win32.Security
 			{
 				if (objName != null) 
 				{
-					MString* tmp = objName;
-					if (tmp != null) 
-					{
-						Module.aj(tmp);						
-						Module.delete(tmp);
-					}
+					Module.aj(objName);
+					Module.delete(objName);
 				}
 				
 				objName = null;
