@@ -229,9 +229,9 @@ internal partial class Module
 	public static unsafe MString* ai(MString* str, string value)
 	{
 		str->ansi = null;
-		str->Buffer = null;
+		str->handle = null;
 		AssignString(str, value);
-		str->Buffer = GCHandle.ToIntPtr(GCHandle.Alloc(value)).ToPointer();
+		str->handle = GCHandle.ToIntPtr(GCHandle.Alloc(value)).ToPointer();
 		return str;
 	}
 
@@ -242,11 +242,11 @@ internal partial class Module
 	{
 		FreeString(str);
 		str->ansi = null;
-		if (str->Buffer != null)
+		if (str->handle != null)
 		{
-			GCHandle.FromIntPtr(new IntPtr(str->Buffer)).Free();
+			GCHandle.FromIntPtr(new IntPtr(str->handle)).Free();
 		}
-		str->Buffer = null;
+		str->handle = null;
 	}
 
 	/// <summary>

@@ -123,7 +123,7 @@ namespace Microsoft.Win32.Security
 
 				if (objName == null) 
 					return String.Empty;
-				gch = GCHandle.FromIntPtr(new IntPtr(objName->Buffer));
+				gch = GCHandle.FromIntPtr(new IntPtr(objName->handle));
 				return (String)gch.Target;
 			}
 

@@ -42,12 +42,12 @@ namespace Microsoft.Win32.Security
 
 	/// <summary>
 	/// A native holder for a name, made by Module.ai and released by Module.aj: slot 0 is the
-	/// HGlobal ANSI copy, slot 1 (Buffer) the GCHandle of the managed string.
+	/// HGlobal ANSI copy, slot 1 (handle) the GCHandle of the managed string.
 	/// </summary>
 	unsafe struct MString
 	{
 		public sbyte* ansi;
-		public void* Buffer;
+		public void* handle;
 	}
 
 	/// <summary>
