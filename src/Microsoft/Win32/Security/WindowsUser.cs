@@ -56,19 +56,14 @@ namespace Microsoft.Win32.Security
 		
 		internal unsafe WindowsUser(_SID_IDENTIFIER_AUTHORITY* sidIdentifierAuthority, int subAuthority1, int subAuthority2)
 		{
-			this.m_pSid = null;
-			int[] subAuthorities = new int[2];
-			subAuthorities[0] = subAuthority1;
-			subAuthorities[1] = subAuthority2;
-			this.Load(sidIdentifierAuthority, subAuthorities);
+			m_pSid = null;
+			Load(sidIdentifierAuthority, new int[] { subAuthority1, subAuthority2 });
 		}
 		
 		internal unsafe WindowsUser(_SID_IDENTIFIER_AUTHORITY* sidIdentifierAuthority, int subAuthority1)
 		{
-			this.m_pSid = null;
-			int[] subAuthorities = new int[1];
-			subAuthorities[0] = subAuthority1;
-			this.Load(sidIdentifierAuthority, subAuthorities);
+			m_pSid = null;
+			Load(sidIdentifierAuthority, new int[] { subAuthority1 });
 		}
 		
 		/// <summary>
