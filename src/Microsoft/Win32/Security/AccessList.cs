@@ -236,7 +236,7 @@ namespace Microsoft.Win32.Security
 		{
 			get 
 			{
-				return (((m_pAcl != null) && (Count == 0)) ? true : false);
+				return (m_pAcl != null) && (Count == 0);
 			}
 		}
 		
